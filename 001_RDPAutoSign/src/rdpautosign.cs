@@ -58,6 +58,11 @@ namespace RDPAutoSign
 
         private void RDPCreated(object sender, FileSystemEventArgs e)
         {
+            if (e.Name.StartsWith("signed_"))
+            {
+                return;
+            }
+
             Console.WriteLine("New file found");
 
             try
@@ -184,6 +189,11 @@ namespace RDPAutoSign
             {
                 try
                 {
+                    // Mono reports the file as soon as it is made, before its writer has filled it
+                    if (new FileInfo(path).Length == 0)
+                    {
+                        throw new IOException("File is still empty");
+                    }
                     var fs = File.OpenText(path);
                     return fs;
                 }

@@ -172,6 +172,7 @@ namespace StatServer
         /// </summary>
         public static List<tsdetails> userdetails(long group)
         {
+            populateserverlist();
             using (MachineLock lc = new MachineLock(1000))
             {
                 using (SqlCeConnection connection = new SqlCeConnection(ConfigurationManager.ConnectionStrings["log"].ConnectionString))

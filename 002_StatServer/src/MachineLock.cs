@@ -22,7 +22,13 @@ namespace StatServer
             var securitySettings = new MutexSecurity();
             securitySettings.AddAccessRule(allowEveryoneRule);
 
-            this.mutex.SetAccessControl(securitySettings);
+            try
+            {
+                this.mutex.SetAccessControl(securitySettings);
+            }
+            catch (PlatformNotSupportedException)
+            {
+            }
 
             try
             {

@@ -1,0 +1,1 @@
+create table [logdata] ([id] bigint primary key, [ts] datetime, [group] bigint, [domain] nvarchar(100) collate nocase, [username] nvarchar(100) collate nocase, [clientname] nvarchar(100) collate nocase, [state] nvarchar(50) collate nocase, [host] nvarchar(100) collate nocase);
