@@ -14,7 +14,7 @@ namespace tests
     /// <summary>
     /// The site with its example settings; the last finished group and the current one hold
     /// rdsh1: 2 sessions (one posted as RDSH1), rdsh2: 1 and rdsh3: none, so that the history
-    /// reads the same when a group ends during the run.
+    /// reads the same when a group ends during the run; group 1 holds a session older than tidyafter.
     /// </summary>
     public class seededsite : site
     {
@@ -24,19 +24,23 @@ namespace tests
             {
                 connection.Open();
                 long id = 1;
+                Action<DateTime, long, string, string> insert = (ts, group, username, host) =>
+                {
+                    SqlCeCommand cmd = new SqlCeCommand("insert into [logdata] ([id],[ts],[group],[domain],[username],[clientname],[state],[host]) values (@id, @ts, @group, 'EXAMPLEORG', @username, 'PC', 'Active', @host)", connection);
+                    cmd.Parameters.Add("id", SqlDbType.BigInt).Value = id++;
+                    cmd.Parameters.Add("ts", SqlDbType.DateTime).Value = ts;
+                    cmd.Parameters.Add("group", SqlDbType.BigInt).Value = group;
+                    cmd.Parameters.Add("username", SqlDbType.NVarChar).Value = username;
+                    cmd.Parameters.Add("host", SqlDbType.NVarChar).Value = host;
+                    cmd.ExecuteNonQuery();
+                };
                 foreach (long group in new[] { currentgroup() - 1, currentgroup() })
                 {
-                    foreach (string[] row in new[] { new[] { "rdsh2", "carol" }, new[] { "rdsh1", "alice" }, new[] { "RDSH1", "bob" } })
-                    {
-                        SqlCeCommand cmd = new SqlCeCommand("insert into [logdata] ([id],[ts],[group],[domain],[username],[clientname],[state],[host]) values (@id, @ts, @group, 'EXAMPLEORG', @username, 'PC', 'Active', @host)", connection);
-                        cmd.Parameters.Add("id", SqlDbType.BigInt).Value = id++;
-                        cmd.Parameters.Add("ts", SqlDbType.DateTime).Value = DateTime.Now;
-                        cmd.Parameters.Add("group", SqlDbType.BigInt).Value = group;
-                        cmd.Parameters.Add("username", SqlDbType.NVarChar).Value = row[1];
-                        cmd.Parameters.Add("host", SqlDbType.NVarChar).Value = row[0];
-                        cmd.ExecuteNonQuery();
-                    }
+                    insert(DateTime.Now, group, "carol", "rdsh2");
+                    insert(DateTime.Now, group, "alice", "rdsh1");
+                    insert(DateTime.Now, group, "bob", "RDSH1");
                 }
+                insert(DateTime.Now.AddDays(-40), 1, "olivia", "rdsh1");
             }
         }
 
@@ -67,7 +71,7 @@ namespace tests
         }
 
         [Fact]
-        public void receivejsonlog_keeps_one_row_per_user_and_host_and_drops_passing_states()
+        public void receivejsonlog_keeps_one_row_per_user_and_host_drops_passing_states_and_tidies()
         {
             Func<string, string, tsdetails> session = (username, state) => new tsdetails { host = "rdsh3", domain = "EXAMPLEORG", username = username, clientname = "PC1", state = state };
             List<tsdetails> posted = new[] { "Active", "Disconnected", "Connected", "ConnectQuery", "Idle", "Reset" }.Select(x => session("user" + x, x)).ToList();
@@ -77,6 +81,7 @@ namespace tests
 
             List<tsdetails> kept = sessions(site.currentgroup()).Where(x => x.host == "rdsh3").ToList();
             Assert.Equal(new[] { "userActive:PC2:Desktop 3", "userDisconnected:PC1:Desktop 3" }, kept.Select(x => x.username + ":" + x.clientname + ":" + x.friendlyname).OrderBy(x => x));
+            Assert.Empty(sessions(1));
             Assert.StartsWith("Error: ", new WebClient().UploadString(site.url + "receivejsonlog.ashx", ""));
         }
 
