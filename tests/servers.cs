@@ -26,7 +26,7 @@ namespace tests
             config = XDocument.Load(folder + "/Web.config");
             for (int i = 0; i < settings.Length; i += 2)
             {
-                config.Descendants("add").First(x => (string)x.Attribute("key") == settings[i]).SetAttributeValue("value", settings[i + 1]);
+                entry(settings[i]).SetAttributeValue("value", settings[i + 1]);
             }
             config.Save(folder + "/Web.config");
             process = start("002_StatServer/start.sh", port + " " + folder);
@@ -45,9 +45,14 @@ namespace tests
             }
         }
 
+        private XElement entry(string key)
+        {
+            return config.Descendants("add").First(x => (string)x.Attribute("key") == key);
+        }
+
         public string setting(string key)
         {
-            return (string)config.Descendants("add").First(x => (string)x.Attribute("key") == key).Attribute("value");
+            return (string)entry(key).Attribute("value");
         }
 
         public string get(string path)
