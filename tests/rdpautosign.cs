@@ -6,13 +6,14 @@ using Xunit;
 namespace tests
 {
     /// <summary>
-    /// The site with rdpsigning on, its signing folder being the folder the service watches.
+    /// The site with rdpsigning on, its signing folder being the folder the service watches, named
+    /// as a network share (\\host\share) is.
     /// </summary>
     public class signingsite : site
     {
         public static readonly string watchfolder = temporaryfolder();
 
-        public signingsite() : base(8190, "rdpsigning", "true", "rdpsigningdirectory", watchfolder, "rdpsigningdelay", "2")
+        public signingsite() : base(8190, "rdpsigning", "true", "rdpsigningdirectory", "\\" + watchfolder.Replace('/', '\\'), "rdpsigningdelay", "2")
         {
         }
     }
@@ -58,9 +59,12 @@ namespace tests
             using (new service(signingsite.watchfolder))
             {
                 File.WriteAllLines(watchfolder + "foreign.rdp", new[] { "full address:s:rdsh1.rds.exampleorg.example", "gatewayhostname:s:gateway.elsewhere.example" });
+                File.WriteAllLines(watchfolder + "otherdomain.rdp", new[] { "full address:s:rds.otherexampleorg.example" });
                 File.WriteAllLines(watchfolder + "nowhere.rdp", new[] { "screen mode id:i:2" });
-                Assert.True(waitfor(() => !File.Exists(watchfolder + "foreign.rdp") && !File.Exists(watchfolder + "nowhere.rdp")));
-                Assert.False(File.Exists(watchfolder + "signed_foreign.rdp") || File.Exists(watchfolder + "signed_nowhere.rdp"));
+                File.WriteAllText(watchfolder + "empty.rdp", "");
+                string[] names = { "foreign.rdp", "otherdomain.rdp", "nowhere.rdp", "empty.rdp" };
+                Assert.True(waitfor(() => !names.Any(x => File.Exists(watchfolder + x))));
+                Assert.False(names.Any(x => File.Exists(watchfolder + "signed_" + x)));
             }
         }
 

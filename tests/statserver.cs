@@ -13,8 +13,9 @@ namespace tests
 {
     /// <summary>
     /// The site with its example settings; the last finished group and the current one hold
-    /// rdsh1: 2 sessions (one posted as RDSH1), rdsh2: 1 and rdsh3: none, so that the history
-    /// reads the same when a group ends during the run; group 1 holds a session older than tidyafter.
+    /// rdsh1: 2 sessions (one posted as RDSH1), rdsh2: 1, rdsh3: none and rdsh9, not in servers.ini: 1,
+    /// so that the history reads the same when a group ends during the run; group 1 holds a session
+    /// older than tidyafter.
     /// </summary>
     public class seededsite : site
     {
@@ -39,6 +40,7 @@ namespace tests
                     insert(DateTime.Now, group, "carol", "rdsh2");
                     insert(DateTime.Now, group, "alice", "rdsh1");
                     insert(DateTime.Now, group, "bob", "RDSH1");
+                    insert(DateTime.Now, group, "dave", "rdsh9");
                 }
                 insert(DateTime.Now.AddDays(-40), 1, "olivia", "rdsh1");
             }
@@ -83,6 +85,24 @@ namespace tests
             Assert.Equal(new[] { "userActive:PC2:Desktop 3", "userDisconnected:PC1:Desktop 3" }, kept.Select(x => x.username + ":" + x.clientname + ":" + x.friendlyname).OrderBy(x => x));
             Assert.Empty(sessions(1));
             Assert.StartsWith("Error: ", new WebClient().UploadString(site.url + "receivejsonlog.ashx", ""));
+
+            Action<string> sql = text =>
+            {
+                using (SqlCeConnection connection = new SqlCeConnection("Data Source=" + site.folder + "/App_Data/log.sdf"))
+                {
+                    connection.Open();
+                    new SqlCeCommand(text, connection).ExecuteNonQuery();
+                }
+            };
+            sql("alter table [logdata] rename to [moved]");
+            try
+            {
+                Assert.StartsWith("Error: ", site.post(posted.Take(1).ToList()));
+            }
+            finally
+            {
+                sql("alter table [moved] rename to [logdata]");
+            }
         }
 
         [Fact]

@@ -72,7 +72,6 @@ namespace RDPAutoSign
                                         break;
 
                                     default:
-                                        startinterative();
                                         break;
 
                                 }

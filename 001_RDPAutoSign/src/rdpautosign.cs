@@ -74,7 +74,7 @@ namespace RDPAutoSign
                     string line;
                     do
                     {
-                        line = reader.ReadLine().ToLower();
+                        line = (reader.ReadLine() ?? "").ToLower();
                         if (line.StartsWith("full address:s:") || line.StartsWith("gatewayhostname:s:") || line.StartsWith("alternate full address:s:"))
                         {
                             foundtargets++;
@@ -189,8 +189,8 @@ namespace RDPAutoSign
             {
                 try
                 {
-                    // Mono reports the file as soon as it is made, before its writer has filled it
-                    if (new FileInfo(path).Length == 0)
+                    // Mono reports the file as soon as it is made, before its writer has filled it; the last try reads it as it is
+                    if (new FileInfo(path).Length == 0 && counter < retries - 1)
                     {
                         throw new IOException("File is still empty");
                     }

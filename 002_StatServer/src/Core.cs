@@ -192,7 +192,7 @@ namespace StatServer
                     var filename = Guid.NewGuid() + ".rdp";
                     // Strips trailing backslashes and adds one, so the setting works with or
                     // without one.
-                    var rdpsigningpath = getsetting("rdpsigningdirectory").Trim('\\') + "\\";
+                    var rdpsigningpath = getsetting("rdpsigningdirectory").TrimEnd('\\') + "\\";
 
                     //delete any files older than 10 minutes in the directory
                     var fileEntries = Directory.GetFiles(rdpsigningpath);

@@ -191,7 +191,7 @@ namespace StatServer
                             username = rdr["username"].ToString(),
                             clientname = rdr["clientname"].ToString(),
                             state = rdr["state"].ToString(),
-                            friendlyname = serverlist.Find(x => x.Item2.ToLower() == rdr["host"].ToString().ToLower()).Item3
+                            friendlyname = serverlist.Find(x => x.Item2.ToLower() == rdr["host"].ToString().ToLower())?.Item3
                         });
                     }
                     return tsdetails;
@@ -230,6 +230,7 @@ namespace StatServer
                 {
                     if (globals.serverlist.Count == 0)
                     {
+                        List<Tuple<Guid, string, string, int>> servers = new List<Tuple<Guid, string, string, int>>();
                         foreach (string server in File.ReadAllLines(HttpContext.Current.Server.MapPath("App_Data\\servers.ini")))
                         {
                             // Each line is "host:friendly name:max sessions"; a line with fewer
@@ -237,9 +238,11 @@ namespace StatServer
                             if (server.Length > 0 && server.Contains(":"))
                             {
                                 string[] ln = server.Split(':');
-                                globals.serverlist.Add(new Tuple<Guid, string, string, int>(Guid.NewGuid(), ln[0], ln[1], int.Parse(ln[2])));
+                                servers.Add(new Tuple<Guid, string, string, int>(Guid.NewGuid(), ln[0], ln[1], int.Parse(ln[2])));
                             }
                         }
+                        // Readers see the list only once it is full
+                        globals.serverlist = servers;
                     }
                 }
             }

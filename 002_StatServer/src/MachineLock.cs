@@ -43,6 +43,7 @@ namespace StatServer
 
                 if (this.owned == false)
                 {
+                    this.mutex.Dispose();
                     throw new TimeoutException("Machine lock timed out");
                 }
             }

@@ -26,9 +26,10 @@ namespace StatServer
                 hldrMessages.Controls.Add(new LiteralControl("done. " + globals.serverlist.Count + " servers. <br/>"));
 
                 hldrMessages.Controls.Add(new LiteralControl("Trying to populate server history... "));
-                // The history result is not checked here, so "done" is printed even when
-                // populatehistory returns false.
-                globals.populatehistory();
+                if (!globals.populatehistory())
+                {
+                    throw new Exception("Unable to populate server history!");
+                }
                 hldrMessages.Controls.Add(new LiteralControl("done.<br/> "));
 
                 hldrMessages.Controls.Add(new LiteralControl("<br/><hr/><b>Success!</b>"));

@@ -13,6 +13,8 @@ namespace StatServer
 
     public class receivejsonlog : IHttpHandler
     {
+        private static long lastid = 0;
+
         public void ProcessRequest(HttpContext context)
         {
             context.Response.ContentType = "text/plain";
@@ -83,7 +85,9 @@ namespace StatServer
                 else
                 {
                     var registercmd = new SqlCeCommand("INSERT INTO [logdata] ([id],[ts],[group],[domain],[username],[clientname],[state],[host]) VALUES (@id, @ts, @group, @domain, @username, @clientname, @state, @host)", conn);
-                    registercmd.Parameters.Add("id", SqlDbType.BigInt).Value = DateTime.Now.Ticks;
+                    // Rows written within one clock tick still get ids of their own
+                    lastid = Math.Max(DateTime.Now.Ticks, lastid + 1);
+                    registercmd.Parameters.Add("id", SqlDbType.BigInt).Value = lastid;
                     registercmd.Parameters.Add("ts", SqlDbType.DateTime).Value = DateTime.Now;
                     registercmd.Parameters.Add("group", SqlDbType.BigInt).Value = group;
                     registercmd.Parameters.Add("domain", SqlDbType.NVarChar).Value = domain;
@@ -102,7 +106,7 @@ namespace StatServer
             }
             catch
             {
-                writetodb = false;
+                throw;
             }
 
             return writetodb;

@@ -25,7 +25,7 @@ namespace RDPAutoSign.Properties {
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsi=\"http://www.w3.or" +
             "g/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">\r\n  <strin" +
-            "g>.rds.exampleorg.example$</string>\r\n  <string>.exampleorg.example$</string>\r\n</Array" +
+            "g>\\.rds\\.exampleorg\\.example$</string>\r\n  <string>\\.exampleorg\\.example$</string>\r\n</Array" +
             "OfString>")]
         public global::System.Collections.Specialized.StringCollection alloweddestinations {
             get {

@@ -93,9 +93,12 @@ namespace Utilities.Encryption
                 {
                     using (CryptoStream cryptoStream = new CryptoStream(existingStream, decryptor, CryptoStreamMode.Read))
                     {
-                        // A single Read is used and its count trusted, so only the bytes it
-                        // reports are decoded below.
-                        byteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                        // Read may give fewer bytes than asked for, so it is called until the end.
+                        int read;
+                        while ((read = cryptoStream.Read(plainTextBytes, byteCount, plainTextBytes.Length - byteCount)) > 0)
+                        {
+                            byteCount += read;
+                        }
                         existingStream.Close();
                         cryptoStream.Close();
                     }
