@@ -35,7 +35,7 @@ namespace Utilities.Encryption
             byte[] plainTextBytes = System.Text.Encoding.UTF8.GetBytes(PlainText);
             PasswordDeriveBytes password = new PasswordDeriveBytes(Password, saltValueBytes, HashAlgorithm, PasswordIterations);
             // Key length in bytes is KeySize / 8, for example 256 / 8 = 32 bytes.
-            byte[] keyBytes = password.GetBytes((int)(KeySize / 8));
+            byte[] keyBytes = password.GetBytes(KeySize / 8);
             RijndaelManaged symmetricKey = new RijndaelManaged();
             symmetricKey.Mode = CipherMode.CBC;
             byte[] cipherTextBytes = null;
@@ -80,7 +80,7 @@ namespace Utilities.Encryption
             // Throws FormatException on text that is not valid Base64.
             byte[] cipherTextBytes = System.Convert.FromBase64String(CipherText);
             PasswordDeriveBytes password = new PasswordDeriveBytes(Password, saltValueBytes, HashAlgorithm, PasswordIterations);
-            byte[] keyBytes = password.GetBytes((int)(KeySize / 8));
+            byte[] keyBytes = password.GetBytes(KeySize / 8);
             RijndaelManaged symmetricKey = new RijndaelManaged();
             symmetricKey.Mode = CipherMode.CBC;
             // The plain text can never be longer than the cipher text, so a buffer of cipher
