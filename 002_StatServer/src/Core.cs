@@ -201,7 +201,7 @@ namespace StatServer
                         FileInfo fi = new FileInfo(fileName);
                         // Deletes files older than 10 minutes, including signed files already
                         // served and unsigned ones the signer never handled.
-                        if (fi.CreationTime < ((DateTime.Now).AddMinutes(-10)))
+                        if (fi.CreationTime < DateTime.Now.AddMinutes(-10))
                         {
                             fi.Delete();
                         }
@@ -211,7 +211,7 @@ namespace StatServer
                     int loopcounter = 0;
                     // rdpsigningdelay is in seconds; for example 5 gives 5000 ms, about 100 polls
                     // of 50 ms each.
-                    int maxtimeout = (int.Parse(getsetting("rdpsigningdelay")) * 1000);
+                    int maxtimeout = int.Parse(getsetting("rdpsigningdelay")) * 1000;
                     do
                     {
                         if (!File.Exists(rdpsigningpath + filename) && File.Exists(rdpsigningpath + "signed_" + filename))
@@ -476,7 +476,7 @@ namespace StatServer
             {
                 if (HttpContext.Current.Request[value] != null)
                 {
-                    return HttpContext.Current.Request[value].ToString();
+                    return HttpContext.Current.Request[value];
                 }
                 return "";
             }
@@ -496,7 +496,7 @@ namespace StatServer
             {
                 if (HttpContext.Current.Request[value] != null)
                 {
-                    return bool.Parse(HttpContext.Current.Request[value].ToString());
+                    return bool.Parse(HttpContext.Current.Request[value]);
                 }
                 return false;
             }

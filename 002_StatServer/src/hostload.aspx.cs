@@ -47,7 +47,7 @@ namespace StatServer
                 this.hldrGraph.Controls.Add(new LiteralControl("<div class=\"container\"><div class=\"label\">" + u.Item3 + "</div><div class=\"progress\"><div class=\"progress-bar\" id=\"bar-" + u.Item1.ToString() + "\"></div></div></div>"));
 
                 hostlist.Add(u.Item1.ToString());
-                serverlist.Add(u.Item2.ToString());
+                serverlist.Add(u.Item2);
                 capacitylist.Add(u.Item4);
             }
 
@@ -59,8 +59,8 @@ namespace StatServer
             {
                 try
                 {
-                    string server = Uri.UnescapeDataString(this.Context.Request["host"].ToString()).Replace("<", "[").Replace(">", "]");
-                    this.hldrUser.Controls.Add(new LiteralControl("<div class=\"user\">" + Uri.UnescapeDataString(this.Context.Request["user"].ToString()).Replace("<", "[").Replace(">", "]") + " you are logged on to " + globals.serverlist.Find(x => x.Item2.ToLower() == server.ToLower()).Item3 + "</div>"));
+                    string server = Uri.UnescapeDataString(this.Context.Request["host"]).Replace("<", "[").Replace(">", "]");
+                    this.hldrUser.Controls.Add(new LiteralControl("<div class=\"user\">" + Uri.UnescapeDataString(this.Context.Request["user"]).Replace("<", "[").Replace(">", "]") + " you are logged on to " + globals.serverlist.Find(x => x.Item2.ToLower() == server.ToLower()).Item3 + "</div>"));
                 }
                 catch
                 {

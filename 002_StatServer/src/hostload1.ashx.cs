@@ -28,7 +28,7 @@ namespace StatServer
 
             if (context.Request["group"] != null)
             {
-                group = long.Parse(context.Request["group"].ToString());
+                group = long.Parse(context.Request["group"]);
             }
 
             List<tsdetails> sessions = new List<tsdetails>();
@@ -43,7 +43,7 @@ namespace StatServer
 
         private void hostloaddata(HttpContext context)
         {
-            var stringservers = Newtonsoft.Json.JsonConvert.DeserializeObject<string[]>(context.Request["servers"].ToString());
+            var stringservers = Newtonsoft.Json.JsonConvert.DeserializeObject<string[]>(context.Request["servers"]);
 
             List<history> groupdata = new List<history>();
             long currentgroup = globals.getgroup(DateTime.Now) - 1;
