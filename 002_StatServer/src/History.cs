@@ -203,17 +203,17 @@ namespace StatServer
         /// Turns a group number back to Unix seconds. For example with groupby 10, group 1 is 10
         /// minutes after 2000-01-01, which is 946685400 seconds.
         /// </summary>
-        public static long convertoepoch(long p)
+        public static long convertoepoch(long group)
         {
 
             //take the given long, multiple it by the config group set, this will give the number of minutes since 1-1-2000.
             //count minutes until 1-1-1970, since we want epoch time from 1-1-1970.
             //IMO C# should have this BUILT IN!
-            long minutessince = int.Parse(ConfigurationManager.AppSettings["groupby"]) * p;
+            long minutessince = int.Parse(ConfigurationManager.AppSettings["groupby"]) * group;
             DateTime basedate = new DateTime(2000, 1, 1, 0, 0, 0); //the date that is used to make our groups
-            DateTime fortyyearsago = new DateTime(1970, 1, 1, 0, 0, 0);//our standard epoch datetime for reference
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);//our standard epoch datetime for reference
             DateTime val = basedate.AddMinutes(minutessince); //get the actual date from minutes that passed since the group
-            var span = val - fortyyearsago;
+            var span = val - epoch;
             return (long)span.TotalSeconds; //counting seconds since epoch (1/1/1970)
         }
 
