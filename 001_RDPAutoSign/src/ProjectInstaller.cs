@@ -26,7 +26,7 @@ namespace RDPAutoSign
         }
 
         // hack to set the service recovery options
-        private void serviceInstaller1_Committed(object sender, InstallEventArgs e)
+        private void ProjectInstaller_Committed(object sender, InstallEventArgs e)
         {
             try
             {
@@ -69,7 +69,7 @@ namespace RDPAutoSign
 
             // Project Installer
             this.Installers.AddRange(new System.Configuration.Install.Installer[] { this.serviceProcessInstaller1, this.serviceInstaller1 });
-            this.Committed += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller1_Committed);
+            this.Committed += new System.Configuration.Install.InstallEventHandler(this.ProjectInstaller_Committed);
         }
     }
 }
