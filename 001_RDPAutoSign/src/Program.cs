@@ -117,7 +117,7 @@ namespace RDPAutoSign
             if (principal.IsInRole(WindowsBuiltInRole.Administrator))
             {
                 // Service uninstallation        
-                ManagedInstallerClass.InstallHelper(new string[] { "/u", Assembly.GetExecutingAssembly().Location });
+                ManagedInstallerClass.InstallHelper(new string[] { "/u", _exePath });
             }
             else
             {
@@ -142,7 +142,7 @@ namespace RDPAutoSign
             if (principal.IsInRole(WindowsBuiltInRole.Administrator))
             {
                 // Service installation request
-                ManagedInstallerClass.InstallHelper(new string[] { Assembly.GetExecutingAssembly().Location });
+                ManagedInstallerClass.InstallHelper(new string[] { _exePath });
             }
             else
             {
@@ -160,13 +160,12 @@ namespace RDPAutoSign
 
         public static ConsoleKeyInfo ReadKeyWithTimeOut(int timeOutMS)
         {
-            DateTime dtStart = DateTime.Now.AddMilliseconds(timeOutMS);
-            while (DateTime.Now < dtStart)
+            DateTime dtEnd = DateTime.Now.AddMilliseconds(timeOutMS);
+            while (DateTime.Now < dtEnd)
             {
                 if (Console.KeyAvailable)
                 {
-                    ConsoleKeyInfo ret = Console.ReadKey();
-                    return ret;
+                    return Console.ReadKey();
                 }
                 Thread.Sleep(100);
             }

@@ -129,8 +129,7 @@ namespace RDPAutoSign
                 using (Process p = Process.Start(si))
                 using (StreamReader reader = p.StandardOutput)
                 {
-                    string result = reader.ReadToEnd();
-                    rdpsignout = result;
+                    rdpsignout = reader.ReadToEnd();
                 }
 
                 if (rdpsignout.Contains(Properties.Settings.Default.confirmmessage))
@@ -166,14 +165,13 @@ namespace RDPAutoSign
             {
                 string source = "RDP Auto Sign Service";
                 string log = "Application";
-                string eventText = message;
 
                 if (!EventLog.SourceExists(source))
                 {
                     EventLog.CreateEventSource(source, log);
                 }
 
-                EventLog.WriteEntry(source, eventText, System.Diagnostics.EventLogEntryType.Information, 1);
+                EventLog.WriteEntry(source, message, System.Diagnostics.EventLogEntryType.Information, 1);
                 Console.WriteLine(message);
             }
             catch (Exception)
@@ -194,8 +192,7 @@ namespace RDPAutoSign
                     {
                         throw new IOException("File is still empty");
                     }
-                    var fs = File.OpenText(path);
-                    return fs;
+                    return File.OpenText(path);
                 }
                 catch (System.IO.IOException)
                 {
